@@ -255,7 +255,7 @@ namespace EncDecdll
         {
             try
             {            
-                string privateKeyFile = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + "PublicPrivate.tlv";
+                string privateKeyFile = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + "PublicPrivate.xml";
                // 512 bytes the first 256 are the key and the second 256 are the vector
                 byte[] keyVector = GetStripKeyFromEncryptedFile(inputFile);
 
