@@ -20,8 +20,9 @@ namespace SignitExample
             List<string> written = new List<string>();
             if (Directory.Exists(source))
             {
-                signTools.signfolder(source, source + "_signed", true, cert);
-                written.AddRange(Directory.GetFiles(source + "_signed", "*.sgn", SearchOption.AllDirectories));
+                string outFolder = source + "_signed";
+                signTools.signfolder(source, outFolder, true, cert);
+                written.AddRange(Directory.GetFiles(outFolder, "*.sgn", SearchOption.AllDirectories));
             }
             else
             {
