@@ -87,17 +87,22 @@ namespace Tests
         }
 
         [Fact]
-        public void Decrypt_WithAnotherPair_ReturnsTheError()
+        public void Decrypt_WithAnotherPair_ReturnsTheErrorAndKeepsTheKeyInTheFile()
         {
             CreateRSAKey();
             File.WriteAllText("data.txt", "secret");
             EncryptWithKey("data.txt", "data.enc");
+            File.Move("PublicPrivate.xml", "pair.xml");
             File.Delete("Public.xml");
-            File.Delete("PublicPrivate.xml");
             CreateRSAKey();
 
             Assert.NotEqual("", new SimpleAES(true).Decrypt("data.enc", "data.dec"));
             Assert.False(File.Exists("data.dec"));
+
+            File.Delete("PublicPrivate.xml");
+            File.Move("pair.xml", "PublicPrivate.xml");
+            Assert.Equal("", new SimpleAES(true).Decrypt("data.enc", "data.dec"));
+            Assert.Equal("secret", File.ReadAllText("data.dec"));
         }
     }
 }

@@ -94,6 +94,11 @@ namespace Tests
 
             File.WriteAllText(sgn, File.ReadAllText(sgn).Replace(Base64("content"), Base64("changed")));
             Assert.False(signTools.load(sgn).isValid());
+
+            // signed with a certificate that no trusted root has issued
+            X509Certificate2 stranger = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stranger.pfx"), "test");
+            signTools.signfolder(Path.Combine(folder, "src"), Path.Combine(folder, "stranger"), false, stranger);
+            Assert.False(signTools.load(Path.Combine(folder, "stranger", "a.txt.sgn")).isValid());
         }
 
         [Fact]

@@ -78,9 +78,9 @@ namespace EncDecdll
         private void DecryptFile(string inputFile, string outputFile)
         {
 
+            //Create the file streams to handle the input and output files.
+            using (FileStream fin = new FileStream(inputFile, FileMode.Open, FileAccess.Read))
             {
-                //Create the file streams to handle the input and output files.
-                FileStream fin = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
                 CryptoStream cryptStream = new CryptoStream(fin, DecryptorTransform, CryptoStreamMode.Read);
                 byte[] bin = new byte[(int)fin.Length];
                 int rdlen = cryptStream.Read(bin, 0, (int)fin.Length);
@@ -199,19 +199,23 @@ namespace EncDecdll
                         outputFile = Path.GetTempFileName();
                     }
 
-                    FileStream fin = new FileStream(inputFile, FileMode.Open, FileAccess.Read);
-                    byte[] bin = new byte[(int)fin.Length];
-                    fin.Read(bin, 0, (int)fin.Length);
+                    using (FileStream fin = new FileStream(inputFile, FileMode.Open, FileAccess.Read))
+                    {
+                        byte[] bin = new byte[(int)fin.Length];
+                        fin.Read(bin, 0, (int)fin.Length);
 
-                    FileStream fout = new FileStream(outputFile, FileMode.Create, FileAccess.Write);
-                    CryptoStream cryptStream = new CryptoStream(fout, EncryptorTransform, CryptoStreamMode.Write);
-                    cryptStream.Write(bin, 0, (int)fin.Length);
-                    cryptStream.FlushFinalBlock();
+                        using (FileStream fout = new FileStream(outputFile, FileMode.Create, FileAccess.Write))
+                        {
+                            CryptoStream cryptStream = new CryptoStream(fout, EncryptorTransform, CryptoStreamMode.Write);
+                            cryptStream.Write(bin, 0, (int)fin.Length);
+                            cryptStream.FlushFinalBlock();
 
-                    rm.Clear();
-                    cryptStream.Close();
-                    fin.Close();
-                    fout.Close();
+                            rm.Clear();
+                            cryptStream.Close();
+                            fin.Close();
+                            fout.Close();
+                        }
+                    }
 
                     if (bSameSrcDest)
                     {
@@ -253,11 +257,12 @@ namespace EncDecdll
 
         public string Decrypt(string inputFile, string outputFile)
         {
+            byte[] keyVector = null;
             try
             {            
                 string privateKeyFile = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + "PublicPrivate.xml";
                // 512 bytes the first 256 are the key and the second 256 are the vector
-                byte[] keyVector = GetStripKeyFromEncryptedFile(inputFile);
+                keyVector = GetStripKeyFromEncryptedFile(inputFile);
 
                 readKey(keyVector, privateKeyFile);
 
@@ -269,6 +274,8 @@ namespace EncDecdll
             }
             catch(Exception ex)
             {
+                if (keyVector != null)
+                    AppendKeyToEncrypted(inputFile, keyVector); // put the key back, so the file can still be decrypted
                 return ex.Message;
             }
         }

@@ -124,7 +124,7 @@ namespace Signitdll
                 XmlDocument file = signfile(filePath, cert);
                 if (file == null)
                     continue;
-                string fileOutPath = outFolder + Path.DirectorySeparatorChar + filePath.Replace(sourceFolder + Path.DirectorySeparatorChar, "") + ".sgn";
+                string fileOutPath = outFolder + Path.DirectorySeparatorChar + filePath.Substring(sourceFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1) + ".sgn";
                 if (!Directory.Exists(Path.GetDirectoryName(fileOutPath)))
                     Directory.CreateDirectory(Path.GetDirectoryName(fileOutPath));
 
@@ -167,7 +167,7 @@ namespace Signitdll
                 SignedXml signedXml = new SignedXml(this.source);
                 XmlNodeList nodeList = this.source.GetElementsByTagName("Signature");
                 signedXml.LoadXml((XmlElement)nodeList[0]);
-                return (signedXml.CheckSignature(this.certificate, true));
+                return (signedXml.CheckSignature(this.certificate, false));
             }
             public X509Certificate2 certificate
             {
