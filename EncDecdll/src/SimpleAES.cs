@@ -33,9 +33,9 @@ namespace EncDecdll
 
         }
 
-        private void readKey(String keyFile, String privatePrivateKeyFile)
+        private void readKey(String keyFile, String publicPrivateKeyFile)
         {
-            RSATools rsatool = new RSATools(privatePrivateKeyFile);
+            RSATools rsatool = new RSATools(publicPrivateKeyFile);
 
             using (BinaryReader bReader = new BinaryReader(File.OpenRead(keyFile)))
             {
@@ -45,11 +45,11 @@ namespace EncDecdll
 
 
         }
-        private void readKey(byte[] bKeyVector, String privatePrivateKeyFile)
+        private void readKey(byte[] bKeyVector, String publicPrivateKeyFile)
         {
             byte[] bAesKey = new byte[256];
             byte[] bAesVector = new byte[256];
-            RSATools rsatool = new RSATools(privatePrivateKeyFile);
+            RSATools rsatool = new RSATools(publicPrivateKeyFile);
             Array.Copy(bKeyVector, bAesKey, 256); //the first 256 length is the key
             Array.Copy(bKeyVector, 256, bAesVector, 0, 256); // the second bytes is vector
 
@@ -105,21 +105,21 @@ namespace EncDecdll
             byte[] bBuffer = new byte[4096];
             byte[] fileBuffer = new byte[512]; //512 for the key + vector
 
-            using (System.IO.FileStream fsout = new System.IO.FileStream(pathEncrypted, FileMode.Open, FileAccess.Read))
+            using (System.IO.FileStream fsin = new System.IO.FileStream(pathEncrypted, FileMode.Open, FileAccess.Read))
             {
 
-                using (System.IO.FileStream fsin = new System.IO.FileStream(tempfile, FileMode.Open, FileAccess.Write))
+                using (System.IO.FileStream fsout = new System.IO.FileStream(tempfile, FileMode.Open, FileAccess.Write))
                 {
 
                     int iRead = -1;
-                    fsout.Read(fileBuffer, 0, 512); // remove the keyVector and then copy to the output file
+                    fsin.Read(fileBuffer, 0, 512); // remove the keyVector and then copy to the output file
 
-                    long LengthWithoutKeys = fsout.Length - 512;
+                    long LengthWithoutKeys = fsin.Length - 512;
 
                     while (LengthWithoutKeys > 0)
                     {
-                        iRead = fsout.Read(bBuffer, 0, bBuffer.Length);
-                        fsin.Write(bBuffer, 0, (int)Math.Min(iRead, LengthWithoutKeys));
+                        iRead = fsin.Read(bBuffer, 0, bBuffer.Length);
+                        fsout.Write(bBuffer, 0, (int)Math.Min(iRead, LengthWithoutKeys));
                         LengthWithoutKeys -= iRead;
                     }
 
@@ -164,20 +164,20 @@ namespace EncDecdll
             byte[] bBuffer = new byte[4096];
 
 
-            using(System.IO.FileStream fsout = new System.IO.FileStream(pathEncrypted, FileMode.Open, FileAccess.Read))
+            using(System.IO.FileStream fsin = new System.IO.FileStream(pathEncrypted, FileMode.Open, FileAccess.Read))
             {
-                using (System.IO.FileStream fsin = new System.IO.FileStream(tempfile, FileMode.Open, FileAccess.Write))
+                using (System.IO.FileStream fsout = new System.IO.FileStream(tempfile, FileMode.Open, FileAccess.Write))
                 {
 
                     int iRead = -1;
-                    long totalLength = fsout.Length;
+                    long totalLength = fsin.Length;
 
-                    fsin.Write(keyBytes, 0, 512); // insert the keyVector first and then copy the old file
+                    fsout.Write(keyBytes, 0, 512); // insert the keyVector first and then copy the old file
 
                     while (totalLength > 0)
                     {
-                        iRead = fsout.Read(bBuffer, 0, bBuffer.Length);
-                        fsin.Write(bBuffer, 0, (int)Math.Min(iRead, totalLength));
+                        iRead = fsin.Read(bBuffer, 0, bBuffer.Length);
+                        fsout.Write(bBuffer, 0, (int)Math.Min(iRead, totalLength));
                         totalLength -= iRead;
                     }
 
