@@ -41,11 +41,10 @@ namespace EncDecdll
 
         private RSACryptoServiceProvider getRSA()
         {
-            string path2 = KeyFile;
-            string xmlString = System.IO.File.ReadAllText(path2, Encoding.UTF8);
-            RSACryptoServiceProvider rsa2 = new RSACryptoServiceProvider();
-            rsa2.FromXmlString(xmlString);
-            return rsa2;
+            string xmlString = System.IO.File.ReadAllText(KeyFile, Encoding.UTF8);
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+            rsa.FromXmlString(xmlString);
+            return rsa;
         }
         public String RSAEncriptString(String str)
         {
