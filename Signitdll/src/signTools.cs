@@ -77,9 +77,9 @@ namespace Signitdll
 
             signedXml.ComputeSignature();
             XmlElement xmlDigitalSignature = signedXml.GetXml();
-            XmlNode nodeAfter = xmldoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
-            XmlNode node = xmldoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
-            nodeAfter.InsertBefore(xmldoc.ImportNode(xmlDigitalSignature, true), node);
+            XmlNode packageNode = xmldoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
+            XmlNode certificateNode = xmldoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
+            packageNode.InsertBefore(xmldoc.ImportNode(xmlDigitalSignature, true), certificateNode);
 
 
             if (xmldoc.FirstChild is XmlDeclaration)
@@ -111,10 +111,10 @@ namespace Signitdll
 
 
             List<string> origin = new List<string>(listPath);
-            List<string> skipextsImg = new List<string>(skipExtensions.Split(new char[] { ',' }));
+            List<string> skipExts = new List<string>(skipExtensions.Split(new char[] { ',' }));
             foreach (var item in origin)
             {
-                if (skipextsImg.Contains(Path.GetExtension(item).ToLower()))
+                if (skipExts.Contains(Path.GetExtension(item).ToLower()))
                     listPath.Remove(item);
             }
 
@@ -140,18 +140,15 @@ namespace Signitdll
         {
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Collection tempcollection2 = store.Certificates;
-            X509Certificate2Collection collection = tempcollection2.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            X509Certificate2Collection collection2 = collection.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, true);
-            X509Certificate2Collection collection3 = X509Certificate2UI.SelectFromCollection(collection2, "בחר תעודה", "בחר תעודה לחתימת הקובץ", X509SelectionFlag.SingleSelection);
+            X509Certificate2Collection timeValid = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            X509Certificate2Collection signing = timeValid.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, true);
+            X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(signing, "בחר תעודה", "בחר תעודה לחתימת הקובץ", X509SelectionFlag.SingleSelection);
             store.Close();
 
-            if (collection3.Count == 0)
+            if (selected.Count == 0)
                 return null;
 
-            X509Certificate2 cert = collection3[0];
-
-            return cert;
+            return selected[0];
         }
 
 
